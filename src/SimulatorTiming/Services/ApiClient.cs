@@ -21,7 +21,7 @@ namespace SimulatorTiming.Services
         private static string _signSecret;
 
         // 混淆入二进制的密钥/地址（XOR + Base64），运行时还原，源码与程序集不出现明文。
-        public static string BaseUrl => _baseUrl ?? (_baseUrl = Unscramble("", 0x5A));
+        public static string BaseUrl => _baseUrl ?? (_baseUrl = LocalStore.LoadSettings().ApiBaseUrl is string url && url != "" ? url : Unscramble("", 0x5A));
 
         private static string SignSecret => _signSecret ?? (_signSecret = Unscramble("", 0xA7));
 

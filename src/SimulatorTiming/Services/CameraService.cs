@@ -145,7 +145,7 @@ namespace SimulatorTiming.Services
                     foreach (long quality in new[] { 80L, 60L, 40L, 25L })
                     {
                         byte[] bytes = EncodeJpeg(thumb, quality);
-                        if (bytes.Length <= 100 * 1024 || quality == 25)
+                        if ((bytes.Length + 2) / 3 * 4 <= 100 * 1024 || quality == 25)
                             return Convert.ToBase64String(bytes);
                     }
                     return null;

@@ -123,5 +123,7 @@ namespace SimulatorTiming.Services
         public int PhotoIntervalSeconds { get; set; } = 720;
         /// <summary>当前模拟器品牌车型（C1=奔驰、BMW=宝马等），随拍照流水上传，用于统计。</summary>
         public string CarModel { get; set; } = "C1";
+        /// <summary>服务端地址，为空时使用内置地址。</summary>
+        public string ApiBaseUrl { get; set; }
     }
 }
