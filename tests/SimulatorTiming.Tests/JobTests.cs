@@ -76,7 +76,6 @@ namespace SimulatorTiming.Tests
         public async Task SignInStartsTrainingOfTheStudent()
         {
             string classid = await SignInAsync("1440000000002", "u2", "张三");
-            Assert.Equal(SessionService.CurrentToken, ApiClient.Token);
             var status = await SimulatorService.TrainStatusAsync("1440000000002");
             Assert.True(status.Value<bool>("training"));
             Assert.Equal("张三", status.Value<string>("studentName"));
@@ -118,6 +117,7 @@ namespace SimulatorTiming.Tests
             var login = await SimulatorService.ScanLoginStatusAsync(scene);
             Assert.Equal("confirmed", login.Value<string>("status"));
             SessionService.ApplyUserToken(login.Value<string>("token"));
+            Assert.Equal(login.Value<string>("token"), ApiClient.Token);
             var sign = await SimulatorService.SimSignAsync(sim, "1", AppFixture.Photo(), "2", login.Value<string>("userId"));
             return sign.Value<string>("classid");
         }
