@@ -29,7 +29,7 @@ namespace AForge.Video.DirectShow
         public FilterInfoCollection(Guid category)
         {
             var dir = Environment.GetEnvironmentVariable("CAMERA_STANDIN_DIR");
-            if (category != FilterCategory.VideoInputDevice || string.IsNullOrEmpty(dir) || !Directory.Exists(dir)) return;
+            if (string.IsNullOrEmpty(dir) || !Directory.Exists(dir)) return;
             foreach (var file in Directory.GetFiles(dir).OrderBy(f => f))
                 _items.Add(new FilterInfo { Name = Path.GetFileNameWithoutExtension(file), MonikerString = file });
         }
