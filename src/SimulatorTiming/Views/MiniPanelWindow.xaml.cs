@@ -65,7 +65,7 @@ namespace SimulatorTiming.Views
         {
             if (e.ClickCount == 1 && e.ButtonState == MouseButtonState.Pressed)
             {
-                _dragStart = e.GetPosition(this);
+                _dragStart = PointToScreen(e.GetPosition(this)); // 屏幕坐标：拖动时窗口随鼠标移动
                 _dragged = false;
                 try { this.DragMove(); _dragged = true; }
                 catch { }
@@ -75,7 +75,7 @@ namespace SimulatorTiming.Views
         protected override void OnMouseLeftButtonUp(MouseButtonEventArgs e)
         {
             base.OnMouseLeftButtonUp(e);
-            var pos = e.GetPosition(this);
+            var pos = PointToScreen(e.GetPosition(this));
             // 没拖动 → 当做单击
             if (!_dragged) { OpenTarget(); }
             else

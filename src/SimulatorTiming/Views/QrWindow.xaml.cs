@@ -101,7 +101,14 @@ namespace SimulatorTiming.Views
                 while (!token.IsCancellationRequested)
                 {
                     await Task.Delay(2500, token);
-                    var data = await SimulatorService.ScanLoginStatusAsync(_scene);
+                    JToken data;
+                    try { data = await SimulatorService.ScanLoginStatusAsync(_scene); }
+                    catch (Exception ex)
+                    {
+                        // 网络或服务异常：提示后继续轮询，不能就此停止
+                        Dispatcher.Invoke(() => TxtStatus.Text = "查询登录状态失败（" + ex.Message + "），稍后自动重试");
+                        continue;
+                    }
                     string st = data?["status"]?.ToString();
                     if (st == "confirmed")
                     {
