@@ -154,8 +154,7 @@ public partial class App:System.Windows.Application
                 else
                 {
                     Newtonsoft.Json.Linq.JToken status = await SimulatorTiming.Services.SimulatorService.TrainStatusAsync(reg.Sim);
-                    bool? flag = status?[(object)"training"]?.ToObject<bool>();
-                    if ( flag.GetValueOrDefault() )
+                    if ( status?["training"]?.ToObject<bool>() == true )
                     {
                         App.OpenTiming(reg, status);
                     }
