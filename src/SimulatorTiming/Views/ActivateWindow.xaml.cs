@@ -39,9 +39,9 @@ public partial class ActivateWindow : System.Windows.Window, System.Windows.Mark
             this.TxtMessage.Text = ex.Message;
             this.TxtLog.Text = "激活失败：" + ex.Message;
         }
-        catch(System.Exception ex2) {
+        catch(System.Exception ex) {
             this.TxtMessage.Text = "激活异常";
-            this.TxtLog.Text = "激活异常：" + ex2.Message;
+            this.TxtLog.Text = "激活异常：" + ex.Message;
             return;
         }
         finally
