@@ -48,7 +48,7 @@ public partial class CameraSettingsWindow:System.Windows.Window,System.Windows.M
                     }
                 }
                 catch{}
-            }),new object[0]);
+            }));
         };
         base.Closed+=delegate
         {
